@@ -4,6 +4,7 @@ using System.Linq;
 using Microsoft.SqlServer.Management.Smo;
 using System.ServiceProcess;
 using System.Data;
+using www.evneren.ro.CDC;
 
 namespace test
 {
@@ -39,7 +40,7 @@ namespace test
         {
             // A server-level check failing (see eServerCDC) means false without querying the
             // database.
-            if (!ServerHelper.IsCDCEnabled(d.Parent, out test.eServerCDC o)) return false;
+            if (!ServerHelper.IsCDCEnabled(d.Parent, out eServerCDC o)) return false;
 
             using (SqlConnection _sqlConn = new SqlConnection())
             {

@@ -1,4 +1,4 @@
-namespace test
+namespace www.evneren.ro.CDC
 {
     public enum Operation
     {
