@@ -161,7 +161,7 @@ namespace www.evneren.ro.CDC
             // Compiles in memory; CDCObjects.dll must be resolvable at run time for the base
             // interface to bind.
             CompilerResults cr = objCSharpCodePrivoder.CompileAssemblyFromSource(cp, s);
-            if (cr.Errors.Count > 0)
+            if (cr.Errors.HasErrors)
                 throw new System.Exception("error generate" + cr.Errors[0].ErrorText);
             return cr.CompiledAssembly;
         }
