@@ -37,14 +37,14 @@ namespace www.evneren.ro.CDCPS
             set { _server = value; }
         }
 
-        [Parameter(Position = 0, Mandatory = true)]
+        [Parameter(Position = 1, Mandatory = true)]
         public string DatabaseName
         {
             get { return _db; }
             set { _db = value; }
         }
 
-        [Parameter(Position = 0, Mandatory = true)]
+        [Parameter(Position = 2, Mandatory = true)]
         public string TableName
         {
             get { return _table; }
