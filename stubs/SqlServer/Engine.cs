@@ -1,7 +1,8 @@
 // Part of the SQL Server stand-in (see Program.cs): runs T-SQL on in-memory SQLite after rewriting
 // it. Each database is an attached SQLite database (master is main) whose tables are named
 // "schema.name"; its catalog views are views over SQLite's own, and change data capture is done by
-// triggers that write cdc.<capture instance>_CT and cdc.lsn_time_mapping.
+// triggers that write cdc.<capture instance>_CT and cdc.lsn_time_mapping. SQLite attaches at most
+// ten databases, so the server holds master and ten more.
 using System.Buffers.Binary;
 using System.Globalization;
 using System.Text;
@@ -194,8 +195,8 @@ class Engine
         if ((m = Regex.Match(s, $@"^create\s+database\s+({Part})$", Options)).Success)
         {
             string name = Unquote(m.Groups[1].Value);
-            Run("insert into \"sys.databases\"(name) values(@p0)", name);
             Run("attach database ':memory:' as " + Q(name));
+            Run("insert into \"sys.databases\"(name) values(@p0)", name);
             Catalog(name);
             return new Result();
         }
