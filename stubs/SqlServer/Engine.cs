@@ -228,7 +228,7 @@ class Engine
             var (database, table) = Table(c, t.Groups[2].Value);
             return t.Groups[1].Value + " " + Q(database) + "." + Q(table);
         }, Options);
-        s = Regex.Replace(s, @"\bint\s+identity\s*\(\s*\d+\s*,\s*\d+\s*\)\s+primary\s+key", "INTEGER PRIMARY KEY", Options);
+        s = Regex.Replace(s, @"\bint\s+identity\s*\(\s*\d+\s*,\s*\d+\s*\)\s+primary\s+key", "INTEGER PRIMARY KEY AUTOINCREMENT", Options);
         s = ReplaceCall(s, @"\bconvert\s*\(", (_, a) => Regex.IsMatch(a[0], @"^\s*datetime\s*$", Options) ? "(" + a[1] + ")" : null);
         s = ReplaceCall(s, $@"(?:({Part})\s*\.\s*)?\bsys\s*\.\s*fn_cdc_map_(time_to_lsn|lsn_to_time)\s*\(", (f, a) =>
         {
