@@ -100,7 +100,7 @@ class Engine
         result.Types = Enumerable.Range(0, n).Select(i =>
             result.Names[i].StartsWith("is_", StringComparison.OrdinalIgnoreCase) || declared[i].Contains("bit") ? typeof(bool)
             : declared[i].Contains("int") ? (declared[i].Contains("big") || result.Rows.Any(r => r[i] is long l && l != (int)l) ? typeof(long) : typeof(int))
-            : declared[i].Contains("real") || declared[i].Contains("float") || declared[i].Contains("double") ? typeof(double)
+            : declared[i].Contains("real") || declared[i].Contains("float") ? typeof(double)
             : declared[i].Contains("date") || declared[i].Contains("time") ? typeof(DateTime)
             : declared[i].Contains("bin") || declared[i].Contains("blob") ? typeof(byte[])
             : typeof(string)).ToArray();
