@@ -116,7 +116,10 @@ class Engine
     }
 
     /// <summary>The catalog views of a SQLite database s.</summary>
-    void Catalog(string s) => Run($@"
+    void Catalog(string s)
+    {
+        string literal = "'" + s.Replace("'", "''") + "'";
+        Run($@"
         create view {Q(s)}.""sys.schemas"" as select min(rootpage) as schema_id, substr(name, 1, instr(name, '.') - 1) as name
             from sqlite_master where type = 'table' and name like '%.%' and name not like 'sys.%' group by 2;
         create view {Q(s)}.""sys.tables"" as select rootpage as object_id, substr(name, instr(name, '.') + 1) as name,
@@ -126,10 +129,11 @@ class Engine
             from sqlite_master m where type = 'table' and name like '%.%' and name not like 'sys.%';
         create view {Q(s)}.""sys.columns"" as select m.rootpage as object_id, c.cid + 1 as column_id, c.name as name,
             c.pk = 1 and upper(c.type) = 'INTEGER' as is_identity
-            from sqlite_master m join pragma_table_info(m.name, '{s.Replace("'", "''")}') c where m.type = 'table';
+            from sqlite_master m join pragma_table_info(m.name, {literal}) c where m.type = 'table';
         create view {Q(s)}.""sys.index_columns"" as select m.rootpage as object_id, 1 as index_id, c.pk as index_column_id, c.cid + 1 as column_id
-            from sqlite_master m join pragma_table_info(m.name, '{s.Replace("'", "''")}') c where m.type = 'table' and c.pk > 0;
+            from sqlite_master m join pragma_table_info(m.name, {literal}) c where m.type = 'table' and c.pk > 0;
         create view {Q(s)}.""sys.indexes"" as select distinct object_id, index_id, 1 as is_primary_key from ""sys.index_columns""");
+    }
 
     /// <summary>A table name of T-SQL as SQLite's database and "schema.name".</summary>
     static (string Database, string Name) Table(Connection c, string name)
@@ -265,8 +269,9 @@ class Engine
             case "sp_cdc_enable_table":
                 if (!enabled)
                     throw new SqlError($"Database '{database}' is not enabled for Change Data Capture. Ensure that the correct database context is set, and retry the operation.");
-                var source = Query($"select name from {d}.sqlite_master where type = 'table' and name = @p0 collate nocase", P(Argument("@source_schema", 0) + "." + Argument("@source_name", 1))).Rows;
-                if (source.Count == 0) throw new SqlError($"Source table '{Argument("@source_schema", 0)}.{Argument("@source_name", 1)}' does not exist in the current database.");
+                string requested = Argument("@source_schema", 0) + "." + Argument("@source_name", 1);
+                var source = Query($"select name from {d}.sqlite_master where type = 'table' and name = @p0 collate nocase", P(requested)).Rows;
+                if (source.Count == 0) throw new SqlError($"Source table '{requested}' does not exist in the current database.");
                 string table = (string)source[0][0], instance = table.Replace('.', '_'), changes = Q("cdc." + instance + "_CT");
                 var columns = Query("select name, type from pragma_table_info(@p0, @p1)", P(table, Schema(database))).Rows;
                 string Image(string row) => string.Join(", ", columns.Select(o => row + Q((string)o[0])));
