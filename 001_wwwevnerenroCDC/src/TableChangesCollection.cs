@@ -66,9 +66,8 @@ namespace www.evneren.ro.CDC
 
                 using(SqlCommand scm = new SqlCommand()) {
                     scm.CommandType = CommandType.Text;
-                    // Rows come in table order, with no ORDER BY; RestoreTableToDate walks them
-                    // backwards assuming ascending LSN order.
-                    scm.CommandText = "SELECT * FROM [" + tCDC.parent.Parent.Name.Replace("]", "]]") + "].cdc.[" + tCDC.Name.Replace("]", "]]") + "_CT] t\r\n                where \r\n                (t.__$start_lsn <= @to_lsn)\r\n\t\t                and (t.__$start_lsn >= @from_lsn)";
+                    // Rows come in ascending LSN order, which RestoreTableToDate walks backwards.
+                    scm.CommandText = "SELECT * FROM [" + tCDC.parent.Parent.Name.Replace("]", "]]") + "].cdc.[" + tCDC.Name.Replace("]", "]]") + "_CT] t\r\n                where \r\n                (t.__$start_lsn <= @to_lsn)\r\n\t\t                and (t.__$start_lsn >= @from_lsn)\r\n                order by t.__$start_lsn, t.__$seqval, t.__$operation";
                     scm.Parameters.AddWithValue("from_lsn", frm);
                     scm.Parameters.AddWithValue("to_lsn", to);
 
@@ -176,8 +175,8 @@ namespace www.evneren.ro.CDC
                     }
                     for (int i = ts.Count - 1; i >= 0; i--)
                     {
-                        // Stops at the first change older than the date; this only works if the
-                        // list is in ascending time order.
+                        // Stops at the first change older than the date; Initialize reads the
+                        // list in ascending LSN order.
                         if (this[i].Start < DateToRestore)
                             break;
                         using (SqlCommand scm = new SqlCommand())
@@ -186,8 +185,8 @@ namespace www.evneren.ro.CDC
                             string nameProp = "";
 
                             // Each change is reversed: a delete is re-inserted, an insert deleted,
-                            // and the after-image of an update rewrites the row. Update here skips
-                            // the before-image row.
+                            // and the before-image of an update (ModifiedValue) rewrites the row.
+                            // Update here skips the after-image row.
                             switch (this[i].SQLOperation)
                             {
                                 case Operation.Delete:
