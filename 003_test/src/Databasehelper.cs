@@ -82,9 +82,9 @@ namespace test
             // still form one identifier.
             string quotedName = "[" + d.Name.Replace("]", "]]") + "]";
             if (Modif)
-                txt += "exec " + quotedName + ".sys.sp_cdc_enable_db_change_data_capture;";
+                txt += "exec " + quotedName + ".sys.sp_cdc_enable_db;";
             else
-                txt += "exec " + quotedName + ".sys.sp_cdc_disable_db_change_data_capture";
+                txt += "exec " + quotedName + ".sys.sp_cdc_disable_db";
             using (SqlConnection _sqlConn = new SqlConnection())
             {
                 _sqlConn.ConnectionString = SQLHelperLSN.SqlConnection;
