@@ -150,6 +150,20 @@ namespace test
             Assert.True(www.evneren.ro.CDC.Databasehelper.IsCDCEnabled(d));
             www.evneren.ro.CDC.Databasehelper.ModifyCDC(d, false);
             Assert.False(www.evneren.ro.CDC.Databasehelper.IsCDCEnabled(d));
+            Databasehelper.ModifyCDC(d, true);
+            Assert.True(Databasehelper.IsCDCEnabled(d));
+            Databasehelper.ModifyCDC(d, false);
+            Assert.False(Databasehelper.IsCDCEnabled(d));
+        }
+
+        [Fact]
+        public void GetValueOrDefault_NullableAndGuid()
+        {
+            Guid g = Guid.NewGuid();
+            Assert.Equal(5, www.evneren.ro.CDC.SqlUtilities<int?>.GetValueOrDefault(5));
+            Assert.Equal(g, www.evneren.ro.CDC.SqlUtilities<Guid>.GetValueOrDefault(g));
+            Assert.Equal(5, SqlUtilities<int?>.GetValueOrDefault(5));
+            Assert.Equal(g, SqlUtilities<Guid?>.GetValueOrDefault(g));
         }
 
         [Fact]

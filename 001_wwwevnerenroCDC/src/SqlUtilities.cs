@@ -48,8 +48,11 @@ namespace www.evneren.ro.CDC
                 return  default(T);
             else if (typeof(T).IsClass)
                 return (T)o;
+            // A nullable type converts to its underlying type; Convert has no route from a string to Guid.
+            else if ((Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T)) == typeof(Guid))
+                return (T)(object)new Guid(o.ToString());
             else  
-                return (T)Convert.ChangeType(o.ToString(),typeof(T));
+                return (T)Convert.ChangeType(o.ToString(), Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
         }
     }
 }

@@ -31,7 +31,10 @@ namespace test
             // non-string class type must already match the stored object.
             if (typeof(T).IsClass)
                 return (T)o;
-            return (T)Convert.ChangeType(o.ToString(), typeof(T));
+            // A nullable type converts to its underlying type; Convert has no route from a string to Guid.
+            if ((Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T)) == typeof(Guid))
+                return (T)(object)new Guid(o.ToString());
+            return (T)Convert.ChangeType(o.ToString(), Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
         }
     }
 }
