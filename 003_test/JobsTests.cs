@@ -95,6 +95,9 @@ namespace test
             TableChangesCollection since = new TableChangesCollection(begin, TableHelper.TableCDC(Table("Dated")));
             since.Initialize();
             Assert.Equal(new object[] { "inside", "after" }, since.Select(c => c.ModifiedValues["Name"].Value));
+            TableChangesCollection later = new TableChangesCollection(DateTime.Now.AddSeconds(2), TableHelper.TableCDC(Table("Dated")));
+            later.Initialize();
+            Assert.Empty(later);
         }
 
         [Fact]

@@ -68,8 +68,9 @@ namespace www.evneren.ro.CDC
                     scm.CommandType = CommandType.Text;
                     // Rows come in ascending LSN order, which RestoreTableToDate walks backwards.
                     scm.CommandText = "SELECT * FROM [" + tCDC.parent.Parent.Name.Replace("]", "]]") + "].cdc.[" + tCDC.Name.Replace("]", "]]") + "_CT] t\r\n                where \r\n                (t.__$start_lsn <= @to_lsn)\r\n\t\t                and (t.__$start_lsn >= @from_lsn)\r\n                order by t.__$start_lsn, t.__$seqval, t.__$operation";
-                    scm.Parameters.AddWithValue("from_lsn", frm);
-                    scm.Parameters.AddWithValue("to_lsn", to);
+                    // No LSN inside the range comes back as null, which is sent as NULL and matches no row.
+                    scm.Parameters.AddWithValue("from_lsn", SQLHelperLSN.Null2DBNull(frm));
+                    scm.Parameters.AddWithValue("to_lsn", SQLHelperLSN.Null2DBNull(to));
 
                     scm.Connection = sc;
                     using (SqlDataReader sRead = scm.ExecuteReader())
