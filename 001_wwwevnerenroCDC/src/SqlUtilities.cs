@@ -6,6 +6,9 @@ namespace www.evneren.ro.CDC
 {
     static class SqlUtilities<T>
     {
+        // A nullable type converts to its underlying type.
+        static readonly Type ConvertType = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+
         public static string FormatSQL(T p)
         {
             // Strings are quoted with single quotes doubled; every other type is inlined via
@@ -48,11 +51,11 @@ namespace www.evneren.ro.CDC
                 return  default(T);
             else if (typeof(T).IsClass)
                 return (T)o;
-            // A nullable type converts to its underlying type; Convert has no route from a string to Guid.
-            else if ((Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T)) == typeof(Guid))
+            // Convert has no route from a string to Guid.
+            else if (ConvertType == typeof(Guid))
                 return (T)(object)new Guid(o.ToString());
             else  
-                return (T)Convert.ChangeType(o.ToString(), Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
+                return (T)Convert.ChangeType(o.ToString(), ConvertType);
         }
     }
 }

@@ -5,6 +5,9 @@ namespace test
 {
     static class SqlUtilities<T>
     {
+        // A nullable type converts to its underlying type.
+        static readonly Type ConvertType = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+
         public static string FormatSQL(T p)
         {
             if (typeof(T) == typeof(String))
@@ -31,10 +34,10 @@ namespace test
             // non-string class type must already match the stored object.
             if (typeof(T).IsClass)
                 return (T)o;
-            // A nullable type converts to its underlying type; Convert has no route from a string to Guid.
-            if ((Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T)) == typeof(Guid))
+            // Convert has no route from a string to Guid.
+            if (ConvertType == typeof(Guid))
                 return (T)(object)new Guid(o.ToString());
-            return (T)Convert.ChangeType(o.ToString(), Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
+            return (T)Convert.ChangeType(o.ToString(), ConvertType);
         }
     }
 }
