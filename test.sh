@@ -13,4 +13,4 @@ for port in 14330 14331; do
   until (echo > /dev/tcp/127.0.0.1/$port) 2>/dev/null; do sleep 0.2; done
 done
 export CDC_SERVER=localhost,14330 CDC_EXPRESS_SERVER=localhost,14331
-dotnet test 003_test/test.csproj --no-build
+dotnet test test/test.csproj --no-build
