@@ -62,8 +62,7 @@ namespace test
                         {
                             // is_cdc_enabled comes back as a bit, which ToString renders as True
                             // or False for bool.Parse.
-                            bool res = bool.Parse(reader["is_cdc_enabled"].ToString());
-                            return res;
+                            return bool.Parse(reader["is_cdc_enabled"].ToString());
                         }
                         // No matching row in sys.databases counts as not enabled.
                         return false;

@@ -20,8 +20,7 @@ namespace test
         }
         public static T GetTfromString(string mystring)
         {
-            var foo = System.ComponentModel.TypeDescriptor.GetConverter(typeof(T));
-            return (T)foo.ConvertFromInvariantString(mystring);
+            return (T)System.ComponentModel.TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(mystring);
         }
         public static T GetValueOrDefault(object o)
         {

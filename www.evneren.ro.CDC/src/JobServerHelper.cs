@@ -58,8 +58,7 @@ namespace www.evneren.ro.CDC
                     {
                         while (sqlDr.Read())
                         {
-                            int numar = int.Parse(sqlDr[0].ToString());
-                            if (numar != 1)
+                            if (int.Parse(sqlDr[0].ToString()) != 1)
                             {
                                 return false;
                             }

@@ -42,8 +42,7 @@ namespace www.evneren.ro.CDC
                 'largest less than or equal', 
                  convert(datetime,'" + dt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "',120))";
                     sqlCmd.Connection = sqlConn;
-                    object lsnObj = sqlCmd.ExecuteScalar();
-                    return lsnObj as byte[];
+                    return sqlCmd.ExecuteScalar() as byte[];
                 }
             }
             
@@ -67,8 +66,7 @@ namespace www.evneren.ro.CDC
                 'smallest greater than or equal', 
                 convert(datetime,'" + dt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "',120))";
                     sqlCmd.Connection = sqlConn;
-                    object lsnObj = sqlCmd.ExecuteScalar();
-                    return lsnObj as byte[];
+                    return sqlCmd.ExecuteScalar() as byte[];
                 }
             }
             

@@ -28,13 +28,7 @@ namespace www.evneren.ro.CDC
         }
         public static T GetTfromString(string mystring)
         {
-
-            TypeConverter foo;
-
-            foo = TypeDescriptor.GetConverter(typeof(T));
-
-            return (T)foo.ConvertFromInvariantString(mystring);
-
+            return (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(mystring);
         }
 
         /// <summary>

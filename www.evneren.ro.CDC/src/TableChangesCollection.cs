@@ -100,10 +100,7 @@ namespace www.evneren.ro.CDC
                 delegate(TableChanges t)
                 {
                     // Relies on the compiled assembly exporting exactly one type.
-                    Type obj = AssemblyFile.GetExportedTypes()[0];
-                    object inherits = Activator.CreateInstance(
-                        obj,t);
-                    ts.Add(inherits);
+                    ts.Add(Activator.CreateInstance(AssemblyFile.GetExportedTypes()[0], t));
                 });
             return ts;
         }
@@ -117,7 +114,7 @@ namespace www.evneren.ro.CDC
             // Only tables whose primary key is an identity column are handled; identity_insert is
             // used to put deleted rows back.
             if (!TableHelper.HasPrimaryKeyIdentity(this.tCDC.parent))
-                throw new ArgumentException(" no primary key identity for table " + ((NamedSmoObject)this.tCDC.parent).Name);
+                throw new ArgumentException(" no primary key identity for table " + this.tCDC.parent.Name);
             string command = "use [" + this.tCDC.parent.Parent.Name.Replace("]", "]]") + "];";
             // Returns before touching the database when there is nothing to undo.
             if (this.Count == 0) return;
@@ -125,7 +122,7 @@ namespace www.evneren.ro.CDC
             Type t = ts[0].GetType();
             // Only the first key column is used, so a composite key is matched by its first column
             // alone.
-            string PKName = ((NamedSmoObject)TableHelper.PrimaryKey(this.tCDC.parent).IndexedColumns[0]).Name;
+            string PKName = TableHelper.PrimaryKey(this.tCDC.parent).IndexedColumns[0].Name;
             string PKNameClass = TableChanges.NamePropertyOrClass(PKName);
             string PKNameSQL = "[" + PKName.Replace("]", "]]") + "]";
             string NewNameTableSQL = "[" + NewNameTable.Replace("]", "]]") + "]";
@@ -183,8 +180,6 @@ namespace www.evneren.ro.CDC
                         using (SqlCommand scm = new SqlCommand())
                         {
                             scm.CommandType = CommandType.Text;
-                            string nameProp = "";
-
                             // Each change is reversed: a delete is re-inserted, an insert deleted,
                             // and the before-image of an update (ModifiedValue) rewrites the row.
                             // Update here skips the after-image row.
@@ -194,8 +189,7 @@ namespace www.evneren.ro.CDC
                                     scm.CommandText = command + SQLInsert;
                                     foreach (string p in dynamicGetMethods.Keys)
                                     {
-                                        nameProp = p;
-                                        scm.Parameters.AddWithValue(nameProp, SQLHelperLSN.Null2DBNull(dynamicGetMethods[nameProp].Invoke(ts[i], null)));
+                                        scm.Parameters.AddWithValue(p, SQLHelperLSN.Null2DBNull(dynamicGetMethods[p].Invoke(ts[i], null)));
                                     }
                                     break;
                                 case Operation.Insert:
@@ -207,9 +201,8 @@ namespace www.evneren.ro.CDC
                                     scm.CommandText = command + SQLUpdate;
                                     foreach (string p in dynamicGetMethods.Keys)
                                     {
-                                        nameProp = p;
                                         scm.Parameters.AddWithValue(
-                                            nameProp, SQLHelperLSN.Null2DBNull(dynamicGetMethods[nameProp].Invoke(ts[i], null)));
+                                            p, SQLHelperLSN.Null2DBNull(dynamicGetMethods[p].Invoke(ts[i], null)));
                                     }
                                     break;
                                 // Any other operation runs a command with empty text.
