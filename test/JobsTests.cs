@@ -122,7 +122,7 @@ namespace test
             Sql("use Jobs; update Stock set Qty = 10 where Id = 1; delete from Stock where Id = 2; insert into Stock(Name, Qty) values('d', 4)");
             f.Changes().RestoreTableToDate(date, "StockThen");
             Connect();
-            using (SqlConnection c = new SqlConnection(SQLHelperLSN.SqlConnection))
+            using (SqlConnection c = new SqlConnection(SQLHelperLSN.ConnectionString))
             using (SqlCommand command = new SqlCommand("select Id, Name, Qty from Jobs.dbo.StockThen order by Id", c))
             {
                 c.Open();

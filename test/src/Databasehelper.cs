@@ -44,7 +44,7 @@ namespace test
 
             using (SqlConnection _sqlConn = new SqlConnection())
             {
-                _sqlConn.ConnectionString = SQLHelperLSN.SqlConnection;
+                _sqlConn.ConnectionString = SQLHelperLSN.ConnectionString;
                 _sqlConn.Open();
                 using (SqlCommand _sqlCmd = new SqlCommand())
                 {
@@ -86,7 +86,7 @@ namespace test
                 txt += "exec " + quotedName + ".sys.sp_cdc_disable_db";
             using (SqlConnection _sqlConn = new SqlConnection())
             {
-                _sqlConn.ConnectionString = SQLHelperLSN.SqlConnection;
+                _sqlConn.ConnectionString = SQLHelperLSN.ConnectionString;
                 _sqlConn.Open();
                 using (SqlCommand _sqlCmd = new SqlCommand())
                 {

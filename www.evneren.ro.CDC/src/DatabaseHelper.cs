@@ -59,7 +59,7 @@ namespace www.evneren.ro.CDC
                 using (SqlConnection sc = new SqlConnection())
                 {
                     // Uses the shared connection string, not the SMO connection of d.
-                    sc.ConnectionString = SQLHelperLSN.SqlConnection;
+                    sc.ConnectionString = SQLHelperLSN.ConnectionString;
                     sc.Open();                   
                     using (SqlCommand command = new SqlCommand())
                     {
@@ -97,7 +97,7 @@ namespace www.evneren.ro.CDC
             
             
             using(SqlConnection sc = new SqlConnection()){
-                sc.ConnectionString = SQLHelperLSN.SqlConnection;
+                sc.ConnectionString = SQLHelperLSN.ConnectionString;
                 sc.Open();
                 using(SqlCommand command=new SqlCommand()){
                     command.CommandType=CommandType.Text;

@@ -16,7 +16,7 @@ namespace www.evneren.ro.CDC
         public static void InitializeConnection(this Server s)
         {
             // Fills the static string read by every SQLHelperLSN call; must run before them.
-            SQLHelperLSN.SqlConnection = s.ConnectionContext.SqlConnectionObject.ConnectionString;
+            SQLHelperLSN.ConnectionString = s.ConnectionContext.SqlConnectionObject.ConnectionString;
         }
 
 
@@ -42,7 +42,7 @@ namespace www.evneren.ro.CDC
         {
             using (SqlConnection sqlConn = new SqlConnection())
             {
-                sqlConn.ConnectionString = SQLHelperLSN.SqlConnection;
+                sqlConn.ConnectionString = SQLHelperLSN.ConnectionString;
                 sqlConn.Open();
                 using (SqlCommand cmd = new SqlCommand())
                 {

@@ -13,7 +13,7 @@ namespace www.evneren.ro.CDC
         /// <summary>
         /// the connection string needed to run all this
         /// </summary>
-        public static string SqlConnection;
+        public static string ConnectionString;
         /// <summary>
         /// don't ask, SQL server returns nulls and sql commands hate this
         /// </summary>
@@ -33,7 +33,7 @@ namespace www.evneren.ro.CDC
         public static byte[] LSN_END(DateTime dt,string DBName)
         {
             using(SqlConnection sqlConn = new SqlConnection()){
-                sqlConn.ConnectionString=SqlConnection;
+                sqlConn.ConnectionString=ConnectionString;
                 sqlConn.Open();
                 using (SqlCommand sqlCmd = new SqlCommand())
                 {
@@ -57,7 +57,7 @@ namespace www.evneren.ro.CDC
         {
             using (SqlConnection sqlConn = new SqlConnection())
             {
-                sqlConn.ConnectionString = SqlConnection;
+                sqlConn.ConnectionString = ConnectionString;
                 sqlConn.Open();
                 using (SqlCommand sqlCmd = new SqlCommand())
                 {
@@ -74,7 +74,7 @@ namespace www.evneren.ro.CDC
         public static void ExecuteNonQuery(string Text)
         {
             using(SqlConnection sqlConn = new SqlConnection()){
-                sqlConn.ConnectionString=SqlConnection;
+                sqlConn.ConnectionString=ConnectionString;
                 sqlConn.Open();
                 using(SqlCommand sqlCmd = new SqlCommand())
                 {
@@ -89,7 +89,7 @@ namespace www.evneren.ro.CDC
         {
             using (SqlConnection sqlConn = new SqlConnection())
             {
-                sqlConn.ConnectionString = SqlConnection;
+                sqlConn.ConnectionString = ConnectionString;
                 sqlConn.Open();
                 using (SqlCommand sqlCmd = new SqlCommand())
                 {
@@ -111,7 +111,7 @@ namespace www.evneren.ro.CDC
         {
             using (SqlConnection sqlConn = new SqlConnection())
             {
-                sqlConn.ConnectionString = SqlConnection;
+                sqlConn.ConnectionString = ConnectionString;
                 sqlConn.Open();
                 using (SqlCommand sqlCmd = new SqlCommand())
                 {

@@ -61,7 +61,7 @@ namespace www.evneren.ro.CDC
             byte[] to = SQLHelperLSN.LSN_END(_DateEnd, this.tCDC.parent.Parent.Name);
             using  (SqlConnection sc = new SqlConnection())
             {
-                sc.ConnectionString = SQLHelperLSN.SqlConnection;
+                sc.ConnectionString = SQLHelperLSN.ConnectionString;
                 sc.Open();
 
                 using(SqlCommand scm = new SqlCommand()) {
@@ -157,7 +157,7 @@ namespace www.evneren.ro.CDC
             SQLUpdate = sqlUpdate + " where " + PKNameSQL + " = @" + PKNameClass;
             using (SqlConnection sc = new SqlConnection())
             {
-                sc.ConnectionString = SQLHelperLSN.SqlConnection;
+                sc.ConnectionString = SQLHelperLSN.ConnectionString;
                 sc.Open();
                 using (SqlTransaction sct = sc.BeginTransaction())
                 {

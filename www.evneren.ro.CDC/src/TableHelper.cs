@@ -23,7 +23,7 @@ namespace www.evneren.ro.CDC
         {
             using (SqlConnection sc = new SqlConnection())
             {
-                sc.ConnectionString = SQLHelperLSN.SqlConnection;
+                sc.ConnectionString = SQLHelperLSN.ConnectionString;
                 sc.Open();
                 using (SqlCommand command = new SqlCommand())
                 {
@@ -45,7 +45,7 @@ namespace www.evneren.ro.CDC
             if (t.IsCDCEnabled()) return;
             using (SqlConnection sc = new SqlConnection())
             {
-                sc.ConnectionString = SQLHelperLSN.SqlConnection;
+                sc.ConnectionString = SQLHelperLSN.ConnectionString;
                 sc.Open();
                 using (SqlCommand command = new SqlCommand())
                 {
@@ -67,7 +67,7 @@ namespace www.evneren.ro.CDC
         {
             using (SqlConnection sc = new SqlConnection())
             {
-                sc.ConnectionString = SQLHelperLSN.SqlConnection;
+                sc.ConnectionString = SQLHelperLSN.ConnectionString;
                 sc.Open();
                 using (SqlCommand command = new SqlCommand())
                 {
