@@ -23,10 +23,10 @@ namespace test
         /// <returns></returns>
         public static List<Table> NonSystemTables(this Database d)
         {
-            List<Table> k = new List<Table>();
-            foreach (Table i in d.Tables)
-                if (!i.IsSystemObject) k.Add(i);
-            return k;
+            List<Table> ret = new List<Table>();
+            foreach (Table t in d.Tables)
+                if (!t.IsSystemObject) ret.Add(t);
+            return ret;
         }
         public static List<Table> NonSystemOrSchema(this Database d, string Schema)
         {
@@ -40,7 +40,7 @@ namespace test
         {
             // A server-level check failing (see eServerCDC) means false without querying the
             // database.
-            if (!ServerHelper.IsCDCEnabled(d.Parent, out eServerCDC o)) return false;
+            if (!ServerHelper.IsCDCEnabled(d.Parent, out eServerCDC status)) return false;
 
             using (SqlConnection _sqlConn = new SqlConnection())
             {
