@@ -110,7 +110,7 @@ namespace www.evneren.ro.CDC
         /// <returns></returns>
         public static Assembly FromTableChanges(TableChanges tc, out string NameClass)
         {
-            CSharpCodeProvider objCSharpCodePrivoder = new CSharpCodeProvider();
+            CSharpCodeProvider objCSharpCodeProvider = new CSharpCodeProvider();
 
             string[] references = { "System.dll", "CDCObjects.dll" };
             CompilerParameters cp = new CompilerParameters(references);
@@ -160,7 +160,7 @@ namespace www.evneren.ro.CDC
 
             // Compiles in memory; CDCObjects.dll must be resolvable at run time for the base
             // interface to bind.
-            CompilerResults cr = objCSharpCodePrivoder.CompileAssemblyFromSource(cp, s);
+            CompilerResults cr = objCSharpCodeProvider.CompileAssemblyFromSource(cp, s);
             if (cr.Errors.HasErrors)
                 throw new System.Exception("error generate" + cr.Errors[0].ErrorText);
             return cr.CompiledAssembly;
